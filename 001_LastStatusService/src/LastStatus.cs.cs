@@ -64,7 +64,7 @@ namespace LastStatusService
 
         private void add_logs(String reason)
         {
-            HelperManager.logs += reason;
+            HelperManager.add_logs(reason);
         }
 
         private StringContent SimpleStringValue(String content)
