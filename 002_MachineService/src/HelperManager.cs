@@ -21,8 +21,8 @@ namespace MachineService
     /// </summary>
     public static class HelperManager
     {
-        public const string HostAddress = "https://secure.assettracker.example";
-        public const string AssetManagementHostAddress = "https://assets-api.assettracker.example";
+        public static string HostAddress => Environment.GetEnvironmentVariable("AGENT_HOST_ADDRESS") ?? "https://secure.assettracker.example";
+        public static string AssetManagementHostAddress => Environment.GetEnvironmentVariable("AGENT_ASSET_MANAGEMENT_HOST_ADDRESS") ?? "https://assets-api.assettracker.example";
         /// <summary>
         /// Full path of the shared agent log file. Many methods append to it.
         /// </summary>
@@ -247,7 +247,7 @@ namespace MachineService
                 // LocalEndPoint shows which local IPv4 address that route uses.
                 using (Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.IP))
                 {
-                    socket.Connect("10.0.1.20", 1337);
+                    socket.Connect(Environment.GetEnvironmentVariable("AGENT_ROUTE_PROBE_ADDRESS") ?? "10.0.1.20", 1337);
                     IPEndPoint endPoint = socket.LocalEndPoint as IPEndPoint;
                     ip = endPoint.Address.ToString();
                 }

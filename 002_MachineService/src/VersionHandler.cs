@@ -52,7 +52,7 @@ namespace MachineService {
                     httpClient.Timeout = TimeSpan.FromMinutes(2);
                     httpClient.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
                     //app url api
-                    var app_url = $"https://assets-api.vendor.example/api/v1/app_versions.json?" +
+                    var app_url = $"{HelperManager.AssetManagementHostAddress}/api/v1/app_versions.json?" +
                         $"company_guid={company_guid}&" +
                         $"company_user_guid={company_user_guid}&" +
                         $"app_version={version}&" +
