@@ -54,8 +54,9 @@ namespace AssetServer
                     {
                         context = this.listener.GetContext();
                     }
-                    catch (HttpListenerException)
+                    catch (Exception)
                     {
+                        // The listener was stopped.
                         return;
                     }
                     this.Handle(context);
