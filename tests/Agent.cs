@@ -11,7 +11,9 @@ namespace Tests
     using System.Net.Sockets;
     using System.Reflection;
     using System.ServiceProcess;
+    using System.Text;
     using System.Threading;
+    using System.Threading.Tasks;
     using System.Web.Script.Serialization;
 
     /// <summary>
@@ -107,9 +109,7 @@ namespace Tests
         {
             var lockFile = Path.Combine(this.Root, "service.lock");
             Process.Start(new ProcessStartInfo("mono-service", $"-d:{this.Work} -l:{lockFile} {service.Assembly.Location}") { UseShellExecute = false }).WaitForExit();
-            var serviceLogs = this.LogFile("ServiceLogs.txt");
-            for (var waited = 0; waited < 600 && !(File.Exists(serviceLogs) && File.ReadAllText(serviceLogs).Contains(untilLogged)); waited++)
-                Thread.Sleep(100);
+            WaitFor(() => this.Logged("ServiceLogs.txt", untilLogged));
             try
             {
                 Process.GetProcessById(int.Parse(File.ReadAllText(lockFile))).Kill();
@@ -118,6 +118,15 @@ namespace Tests
             {
                 // The service has ended already.
             }
+        }
+
+        public bool Logged(string name, string text) => File.Exists(this.LogFile(name)) && File.ReadAllText(this.LogFile(name)).Contains(text);
+
+        /// <summary>Waits up to a minute for the work that a service start hands to another thread.</summary>
+        public static void WaitFor(Func<bool> done)
+        {
+            for (var waited = 0; waited < 600 && !done(); waited++)
+                Thread.Sleep(100);
         }
 
         public void Dispose()
@@ -136,7 +145,7 @@ namespace Tests
             return adapter;
         }
 
-        private static int FreePort()
+        internal static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -144,5 +153,36 @@ namespace Tests
             listener.Stop();
             return port;
         }
+    }
+
+    /// <summary>
+    /// A server on another free port, which the setting names, that holds each request until the
+    /// test answers it.
+    /// </summary>
+    public sealed class HeldServer : IDisposable
+    {
+        private readonly HttpListener listener = new HttpListener();
+
+        public HeldServer(string setting)
+        {
+            var url = "http://127.0.0.1:" + Agent.FreePort();
+            this.listener.Prefixes.Add(url + "/");
+            this.listener.Start();
+            Environment.SetEnvironmentVariable(setting, url);
+        }
+
+        /// <summary>Answers the next request with the status and body once it comes.</summary>
+        public Task Answer(int status, string body)
+        {
+            return this.listener.GetContextAsync().ContinueWith(request =>
+            {
+                var reply = Encoding.UTF8.GetBytes(body);
+                request.Result.Response.StatusCode = status;
+                request.Result.Response.OutputStream.Write(reply, 0, reply.Length);
+                request.Result.Response.Close();
+            });
+        }
+
+        public void Dispose() => this.listener.Close();
     }
 }

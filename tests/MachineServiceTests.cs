@@ -6,6 +6,7 @@ namespace Tests
     using System.IO;
     using System.Linq;
     using System.Reflection;
+    using System.Threading.Tasks;
     using WindowsService;
     using Xunit;
 
@@ -98,6 +99,24 @@ namespace Tests
         }
 
         [Fact]
+        public async Task An_error_reply_keeps_the_stored_id_and_PostAssetData_gives_its_code()
+        {
+            using (new Agent("1.0.0.0", "ANOTHER_COMPANY_GUID"))
+            using (var held = new HeldServer("AGENT_ASSET_MANAGEMENT_HOST_ADDRESS"))
+            {
+                ApplicationIdHelper.SetApplicationIdRegistry("stored");
+
+                var answer = held.Answer(503, "");
+                ApplicationIdHelper.PostStatus();
+                await answer;
+                Assert.Equal("stored", ApplicationIdHelper.GetApplicationId());
+                // The stand-in answers an unknown company with 404 and a message without an id.
+                Assert.Equal(404, new AssetHandler().PostAssetData(new MachineBuilder().GetJsonData()));
+                Assert.Equal("stored", ApplicationIdHelper.GetApplicationId());
+            }
+        }
+
+        [Fact]
         public void is_update_available_gives_false_and_no_url_when_the_version_is_current()
         {
             using (new Agent(Assembly.GetEntryAssembly().GetName().Version.ToString()))
@@ -112,11 +131,12 @@ namespace Tests
         [Fact]
         public void A_refused_log_upload_gives_false_and_the_logs_stay()
         {
-            using (new Agent("1.0.0.0", "ANOTHER_COMPANY_GUID"))
+            using (var agent = new Agent("1.0.0.0", "ANOTHER_COMPANY_GUID"))
             {
                 Assert.False(new AssetHandler().UploadLogFile());
 
                 Agent.Start(new AssetUpdateSchedulerService());
+                Agent.WaitFor(() => agent.Logged("ServiceLogs.txt", "Asset Data Service End"));
                 // The working folder is the current one, so the code's own log path reaches it.
                 Assert.Contains("In Asset Handler", File.ReadAllText(HelperManager.mydocpath));
             }

@@ -2,9 +2,12 @@ namespace Tests
 {
     using LastStatusService;
     using MachineService;
+    using System;
     using System.IO;
     using System.IO.Compression;
     using System.Linq;
+    using System.ServiceProcess;
+    using System.Threading.Tasks;
     using WindowsService;
     using WindowsUpdateService;
     using Xunit;
@@ -20,6 +23,7 @@ namespace Tests
             using (var agent = new Agent())
             {
                 Agent.Start(new LastStatus());
+                Agent.WaitFor(() => Directory.Exists(agent.Data) && Directory.GetDirectories(agent.Data).Select(Path.GetFileName).Contains(ApplicationIdHelper.GetApplicationId()));
 
                 var location = agent.Record("location.json");
                 Assert.Contains(Agent.GatewayMac, location["mac_addresses"]["macAddress"].Values<string>());
@@ -35,6 +39,7 @@ namespace Tests
             using (var agent = new Agent())
             {
                 Agent.Start(new AssetUpdateSchedulerService());
+                Agent.WaitFor(() => agent.Logged("ServiceLogs.txt", "Asset Data Service End"));
 
                 Assert.Equal(HelperManager.GetMachineName(), (string)agent.Record("asset.json")["computer_name"]);
                 using (var zip = ZipFile.OpenRead(Directory.GetFiles(Path.Combine(agent.Data, "logs")).Single()))
@@ -56,6 +61,14 @@ namespace Tests
                 var setup = Directory.GetFiles(agent.Work, "*WindowsAgent.Setup.msi").Single();
                 Assert.Equal(agent.Installer, File.ReadAllBytes(setup));
             }
+            using (var agent = new Agent("99.0.0.0"))
+            {
+                // The stand-in answers the download with an error once the installer is gone.
+                File.Delete(Path.Combine(agent.Root, "installer.msi"));
+                agent.RunUnderServiceHost(typeof(AppUpdateService), "Exception occured in download_update");
+
+                Assert.Empty(Directory.GetFiles(agent.Work, "*WindowsAgent.Setup.msi"));
+            }
         }
 
         [Fact]
@@ -64,8 +77,32 @@ namespace Tests
             using (var agent = new Agent("1.0.0.0", "ANOTHER_COMPANY_GUID"))
             {
                 Agent.Start(new AppUpdateService());
+                // Launching the uninstall link then fails under Mono, which ends the run.
+                Agent.WaitFor(() => agent.Logged("ServiceLogs.txt", "Exception occur in RunAssetUpdate"));
 
                 Assert.Contains("Company not found", File.ReadAllLines(agent.LogFile("ServiceLogs.txt")));
+            }
+        }
+
+        [Fact]
+        public void Each_service_returns_from_its_start_while_the_server_holds_the_first_request()
+        {
+            StartWhileHeld(() => new LastStatus(), "AGENT_ASSET_MANAGEMENT_HOST_ADDRESS", agent => ApplicationIdHelper.GetApplicationId() == "held");
+            StartWhileHeld(() => new AssetUpdateSchedulerService(), "AGENT_HOST_ADDRESS", agent => agent.Logged("ServiceLogs.txt", "Asset Data Service End"));
+            StartWhileHeld(() => new AppUpdateService(), "AGENT_ASSET_MANAGEMENT_HOST_ADDRESS", agent => agent.Logged("ServiceLogs.txt", "App Update Service End"));
+        }
+
+        private static void StartWhileHeld(Func<ServiceBase> service, string setting, Func<Agent, bool> done)
+        {
+            using (var agent = new Agent())
+            using (var held = new HeldServer(setting))
+            {
+                ApplicationIdHelper.SetApplicationIdRegistry("");
+
+                Assert.True(Task.Run(() => Agent.Start(service())).Wait(TimeSpan.FromSeconds(10)));
+                held.Answer(200, "{\"applicationId\":\"held\",\"message\":\"Version is the latest\",\"needUpdate\":\"False\"}").Wait();
+                Agent.WaitFor(() => done(agent));
+                Assert.True(done(agent));
             }
         }
     }

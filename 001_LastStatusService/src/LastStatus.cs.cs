@@ -32,10 +32,10 @@ namespace LastStatusService
         protected override void OnStart(string[] args)
         {
             // Reports once at start, so the server hears from the machine without waiting for the
-            // first tick.
-            this.send_status_update();
+            // first tick, on a pool thread so that the start does not wait for the server.
+            System.Threading.ThreadPool.QueueUserWorkItem(state => this.send_status_update());
             // 14,400,000 ms is 4 × 60 × 60 × 1000, so the timer fires every four hours. The first
-            // report is sent just above.
+            // report is started just above.
             this.statusTimer = new Timer { Interval = 14400000 };
             this.statusTimer.Elapsed += this.OnTimedEvent;
             this.statusTimer.Enabled = true;
@@ -43,6 +43,7 @@ namespace LastStatusService
 
         protected override void OnStop()
         {
+            this.statusTimer.Stop();
             this.statusTimer = null;
         }
 

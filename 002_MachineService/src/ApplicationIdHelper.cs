@@ -33,6 +33,7 @@ namespace MachineService
             if (AFP != null)
             {
                 result = AFP.GetValue("AppId").ToString();
+                AFP.Close();
             }
             return result;
         }
@@ -94,7 +95,10 @@ namespace MachineService
                     // catch below logs only the outer message.
                     var response = httpClient.PostAsync(HelperManager.AssetManagementHostAddress + "/api/v1/create_agent_location", formContent).Result;
                     var JsonResponse = response.Content.ReadAsStringAsync().Result;
-                    SetApplicationIdRegistry(ExtractApplicationId(JsonResponse));
+                    if (response.IsSuccessStatusCode)
+                        SetApplicationIdRegistry(ExtractApplicationId(JsonResponse));
+                    else
+                        HelperManager.add_logs(response.ReasonPhrase);
                 }
             }
             catch (System.Exception ex)

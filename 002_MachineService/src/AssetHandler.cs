@@ -58,12 +58,15 @@ namespace MachineService
 
                     var JsonResponse = response.Content.ReadAsStringAsync().Result;
 
-                    // Every post overwrites the stored application id with the one in the
-                    // response.
-                    ApplicationIdHelper.SetApplicationIdRegistry(ApplicationIdHelper.ExtractApplicationId(JsonResponse));
-                    using (StreamWriter writer = new StreamWriter(System.IO.Path.Combine(mydocpath, @"Brimetec\Windows Agent Discovery\Log\BrimetecAgentLogs.txt"), true))
+                    // Every successful post overwrites the stored application id with the one in
+                    // the response.
+                    if (response.IsSuccessStatusCode)
                     {
-                        writer.WriteLine("Added applicationID in registry at: " + DateTime.Now);
+                        ApplicationIdHelper.SetApplicationIdRegistry(ApplicationIdHelper.ExtractApplicationId(JsonResponse));
+                        using (StreamWriter writer = new StreamWriter(System.IO.Path.Combine(mydocpath, @"Brimetec\Windows Agent Discovery\Log\BrimetecAgentLogs.txt"), true))
+                        {
+                            writer.WriteLine("Added applicationID in registry at: " + DateTime.Now);
+                        }
                     }
 
                     // Non-success codes are returned as they are; only exceptions are turned into

@@ -29,8 +29,8 @@ namespace MachineService
         public static string mydocpath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), @"Brimetec\Windows Agent Discovery\Log\BrimetecAgentLogs.txt");
 
         /// <summary>
-        /// Null until the first GetMacAddress call; after that the same object is returned, even if
-        /// the adapters change.
+        /// Null until the first GetMacAddress call; after a scan that completes, the same object is
+        /// returned, even if the adapters change. A failed scan is run again on the next call.
         /// </summary>
         public static MacAddressInfoResults macAddressResult = null;
         public static string ipAddress = null;
@@ -59,7 +59,7 @@ namespace MachineService
         /// </summary>
         public static MacAddressInfoResults GetMacAddress()
         {
-            if (macAddressResult == null)
+            if (macAddressResult == null || macAddressResult.macAddress == null)
             {
                 macAddressResult = MacAddressInfoResults();
             }

@@ -112,7 +112,7 @@ namespace MachineService {
                     client.Timeout = TimeSpan.FromMinutes(2);
 
                     using (var request = new HttpRequestMessage(HttpMethod.Get, app_url))
-                    using (Stream contentStream = await (await client.SendAsync(request)).Content.ReadAsStreamAsync(),
+                    using (Stream contentStream = await (await client.SendAsync(request)).EnsureSuccessStatusCode().Content.ReadAsStreamAsync(),
                         fileStream = new FileStream(Path.Combine(mydocpath , "Brimetec\\Windows Agent Discovery\\WindowsAgent.Setup.msi"), FileMode.Create, FileAccess.Write, FileShare.None))
 
                         await contentStream.CopyToAsync(fileStream);
@@ -129,7 +129,7 @@ namespace MachineService {
                         add_log($"App is Updated Successfully by UI");
                         //open agent app and after close service
                         Process.Start(Path.Combine(mydocpath, "Brimetec\\Windows Agent Discovery\\WindowsAgent.exe"));
-                        Environment.Exit(1);
+                        Environment.Exit(0);
                     }
                 }
             }

@@ -25,9 +25,9 @@ namespace WindowsService
             // add_log opens a file inside this folder and fails if it is missing, so the folder
             // must exist before the first update logs anything.
             find_or_create_log_dir();
-            // The first update finishes before the timer is created, so each daily run counts from
-            // the end of this one.
-            RunAssetUpdate();
+            // The first update runs on a pool thread, so the start does not wait for the server;
+            // each daily run counts from the start.
+            ThreadPool.QueueUserWorkItem(state => RunAssetUpdate());
             timer = new System.Timers.Timer();
             // 86,400,000 ms.
             timer.Interval = 24 * 60 * 60 * 1000; // 24 hours

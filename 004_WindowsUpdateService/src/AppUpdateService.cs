@@ -28,7 +28,7 @@ namespace WindowsUpdateService
         protected override void OnStart(string[] args)
         {
             find_or_create_log_dir();
-            RunAssetUpdate();
+            ThreadPool.QueueUserWorkItem(state => RunAssetUpdate());
             // Allow the following code to execute every 6 hours
             timer = new System.Timers.Timer();
             timer.Interval = 21600000; /*6 Hours*/
