@@ -10,10 +10,7 @@ port=${PORT:-8600}
 export WMI_REPOSITORY="${WMI_REPOSITORY:-$root/stubs/wmi.json}" AGENT_ROUTE_PROBE_ADDRESS=127.0.0.1
 export AGENT_HOST_ADDRESS=http://127.0.0.1:$port AGENT_ASSET_MANAGEMENT_HOST_ADDRESS=http://127.0.0.1:$port
 case "$2" in
-  LastStatusService) dir=001_LastStatusService ;;
-  WindowsService) dir=003_WindowsService ;;
-  WindowsUpdateService) dir=004_WindowsUpdateService ;;
-  AssetServer) ;;
+  LastStatusService|WindowsService|WindowsUpdateService|AssetServer) ;;
   *) echo "usage: $0 start|stop LastStatusService|WindowsService|WindowsUpdateService|AssetServer" >&2; exit 2 ;;
 esac
 mkdir -p "$run"
@@ -30,8 +27,8 @@ if ! kill -0 "$(cat "$run/AssetServer.lock" 2>/dev/null)" 2>/dev/null; then
   sleep 1
 fi
 [ "$2" = AssetServer ] && exit
-log_dir=$(sed -n 's/.*Path.Combine(ProgramFilePath, @"\(.*\)");/\1/p' "$root/002_MachineService/src/HelperManager.cs")
+log_dir=$(sed -n 's/.*Path.Combine(ProgramFilePath, @"\(.*\)");/\1/p' "$root/MachineService/src/HelperManager.cs")
 mkdir -p "$run/$2"
 [ -L "$run/$2/$log_dir" ] || ln -s . "$run/$2/$log_dir"
 rm -f "$run/$2.lock"
-mono-service -d:"$run/$2" -l:"$run/$2.lock" "$root/$dir/bin/Debug/net48/$2.exe"
+mono-service -d:"$run/$2" -l:"$run/$2.lock" "$root/$2/bin/Debug/net48/$2.exe"
