@@ -66,7 +66,7 @@ namespace Tests
         }
 
         /// <summary>The Log folder path that the code builds, backslashes and all.</summary>
-        public static string LogDir => HelperManager.mydocpath.Substring(0, HelperManager.mydocpath.LastIndexOf('\\'));
+        public static string LogDir => HelperManager.logFilePath.Substring(0, HelperManager.logFilePath.LastIndexOf('\\'));
 
         public string Work => Path.Combine(this.Root, "work");
 

@@ -138,7 +138,7 @@ namespace Tests
                 Agent.Start(new AssetUpdateSchedulerService());
                 Agent.WaitFor(() => agent.Logged("ServiceLogs.txt", "Asset Data Service End"));
                 // The working folder is the current one, so the code's own log path reaches it.
-                Assert.Contains("In Asset Handler", File.ReadAllText(HelperManager.mydocpath));
+                Assert.Contains("In Asset Handler", File.ReadAllText(HelperManager.logFilePath));
             }
         }
     }

@@ -43,7 +43,7 @@ namespace Tests
 
                 Assert.Equal(HelperManager.GetMachineName(), (string)agent.Record("asset.json")["computer_name"]);
                 using (var zip = ZipFile.OpenRead(Directory.GetFiles(Path.Combine(agent.Data, "logs")).Single()))
-                    Assert.Contains(HelperManager.mydocpath, zip.Entries.Select(e => e.FullName));
+                    Assert.Contains(HelperManager.logFilePath, zip.Entries.Select(e => e.FullName));
                 // Only the end line that the service writes after the removal is left.
                 Assert.Equal(new[] { agent.LogFile("ServiceLogs.txt") }, Directory.GetFiles(agent.Work));
                 Assert.StartsWith("Asset Data Service End", File.ReadAllText(agent.LogFile("ServiceLogs.txt")));

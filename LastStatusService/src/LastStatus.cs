@@ -12,7 +12,7 @@ namespace LastStatusService
     {
         #region Global Variables
 
-        public static string MyDocPath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
+        public static string ProgramFilePath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
         private Timer statusTimer = null;
         private System.ComponentModel.IContainer components;
         public const string HostAddress = "https://secure.gobrimetec.com";

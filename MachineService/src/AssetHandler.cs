@@ -18,7 +18,7 @@ namespace MachineService
     {
         string serverAddress = HelperManager.HostAddress;
         string assetManagementHostAddress = HelperManager.AssetManagementHostAddress;
-        string mydocpath = System.Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
+        string programFilePath = System.Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
 
         /// <summary>
         /// Returns the HTTP status code from the server, or 500 when any exception is raised before
@@ -28,10 +28,9 @@ namespace MachineService
         {
             try
             {
-                string mydocpath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
                 // Appends to the log file, so the Log directory must already exist or this throws
                 // and the method returns 500.
-                using (StreamWriter writer = new StreamWriter(System.IO.Path.Combine(mydocpath, @"Brimetec\Windows Agent Discovery\Log\BrimetecAgentLogs.txt"), true))
+                using (StreamWriter writer = new StreamWriter(System.IO.Path.Combine(programFilePath, @"Brimetec\Windows Agent Discovery\Log\BrimetecAgentLogs.txt"), true))
                 {
                     writer.WriteLine("In Asset Handler");
                 }
@@ -45,13 +44,13 @@ namespace MachineService
             
                     var content = new StringContent(postBody, Encoding.UTF8, "application/json");
 
-                    using (StreamWriter writer = new StreamWriter(System.IO.Path.Combine(mydocpath, @"Brimetec\Windows Agent Discovery\Log\BrimetecAgentLogs.txt"), true))
+                    using (StreamWriter writer = new StreamWriter(System.IO.Path.Combine(programFilePath, @"Brimetec\Windows Agent Discovery\Log\BrimetecAgentLogs.txt"), true))
                     {
                         writer.WriteLine("Request Headers Set.");
                     }
 
                     var response = httpClient.PostAsync(serverAddress + "/api/v3/managed_assets.json", content).Result;
-                    using (StreamWriter writer = new StreamWriter(System.IO.Path.Combine(mydocpath, @"Brimetec\Windows Agent Discovery\Log\BrimetecAgentLogs.txt"), true))
+                    using (StreamWriter writer = new StreamWriter(System.IO.Path.Combine(programFilePath, @"Brimetec\Windows Agent Discovery\Log\BrimetecAgentLogs.txt"), true))
                     {
                         writer.WriteLine("Request Response. " + response.ReasonPhrase + " at: " + DateTime.Now);
                     }
@@ -63,7 +62,7 @@ namespace MachineService
                     if (response.IsSuccessStatusCode)
                     {
                         ApplicationIdHelper.SetApplicationIdRegistry(ApplicationIdHelper.ExtractApplicationId(JsonResponse));
-                        using (StreamWriter writer = new StreamWriter(System.IO.Path.Combine(mydocpath, @"Brimetec\Windows Agent Discovery\Log\BrimetecAgentLogs.txt"), true))
+                        using (StreamWriter writer = new StreamWriter(System.IO.Path.Combine(programFilePath, @"Brimetec\Windows Agent Discovery\Log\BrimetecAgentLogs.txt"), true))
                         {
                             writer.WriteLine("Added applicationID in registry at: " + DateTime.Now);
                         }
@@ -149,7 +148,7 @@ namespace MachineService
                 }
             }
             catch(Exception ex){
-                using (StreamWriter writer = new StreamWriter(System.IO.Path.Combine(mydocpath, @"Brimetec\Windows Agent Discovery\Log\BrimetecAgentLogs.txt"), true))
+                using (StreamWriter writer = new StreamWriter(System.IO.Path.Combine(programFilePath, @"Brimetec\Windows Agent Discovery\Log\BrimetecAgentLogs.txt"), true))
                 {
                     writer.WriteLine("Exception occured during upload logs: " + ex.Message + " at: " + DateTime.Now);
                 }
@@ -176,7 +175,7 @@ namespace MachineService
                 {
                     foreach (Exception ex2 in aggregateException.InnerExceptions)
                     {
-                        using (StreamWriter writer = new StreamWriter(System.IO.Path.Combine(mydocpath, @"Brimetec\Windows Agent Discovery\Log\BrimetecAgentLogs.txt"), true))
+                        using (StreamWriter writer = new StreamWriter(System.IO.Path.Combine(programFilePath, @"Brimetec\Windows Agent Discovery\Log\BrimetecAgentLogs.txt"), true))
                         {
                             writer.WriteLine("Exception occurred in " + ex_message + ": " + ex2.Message + " at: " + DateTime.Now);
                         }
@@ -185,7 +184,7 @@ namespace MachineService
             }
             else
             {
-                using (StreamWriter writer = new StreamWriter(System.IO.Path.Combine(mydocpath, @"Brimetec\Windows Agent Discovery\Log\BrimetecAgentLogs.txt"), true))
+                using (StreamWriter writer = new StreamWriter(System.IO.Path.Combine(programFilePath, @"Brimetec\Windows Agent Discovery\Log\BrimetecAgentLogs.txt"), true))
                 {
                     writer.WriteLine("Exception occurred in " + ex_message + ": " + ex.Message + " at: " + DateTime.Now);
                 }

@@ -26,7 +26,7 @@ namespace MachineService
         /// <summary>
         /// Full path of the shared agent log file. Many methods append to it.
         /// </summary>
-        public static string mydocpath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), @"Brimetec\Windows Agent Discovery\Log\BrimetecAgentLogs.txt");
+        public static string logFilePath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), @"Brimetec\Windows Agent Discovery\Log\BrimetecAgentLogs.txt");
 
         /// <summary>
         /// Null until the first GetMacAddress call; after a scan that completes, the same object is
@@ -73,7 +73,7 @@ namespace MachineService
         /// </summary>
         private static MacAddressInfoResults MacAddressInfoResults()
         {
-            using (var writer = new StreamWriter(mydocpath, true))
+            using (var writer = new StreamWriter(logFilePath, true))
             {
                 writer.WriteLine("Checking GetMacAddress:" + DateTime.Now);
             }
@@ -200,7 +200,7 @@ namespace MachineService
             }
             catch (Exception ex)
             {
-                using (StreamWriter writer = new StreamWriter(mydocpath, true))
+                using (StreamWriter writer = new StreamWriter(logFilePath, true))
                 {
                     writer.WriteLine("Exception occured in GetMacAddress: " + ex.Message + " at: " + DateTime.Now);
                 }
@@ -254,7 +254,7 @@ namespace MachineService
             }
             catch (Exception ex)
             {
-                using (StreamWriter writer = new StreamWriter(mydocpath, true))
+                using (StreamWriter writer = new StreamWriter(logFilePath, true))
                 {
                     writer.WriteLine("Exception occured in getting ip address: " + ex.Message + " at: " + DateTime.Now);
                 }
@@ -279,7 +279,7 @@ namespace MachineService
                     // Only the first instance is logged and kept; later instances are ignored.
                     if (pc_serial_number == string.Empty)
                     {
-                        using (StreamWriter writer = new StreamWriter(mydocpath, true))
+                        using (StreamWriter writer = new StreamWriter(logFilePath, true))
                         {
                             writer.WriteLine("Machine Serial Number of asset is: " + BIOSserialNuber.ToString() + " at: " + DateTime.Now);
                         }
@@ -342,7 +342,7 @@ namespace MachineService
 
         public static void add_logs(string reason)
         {
-            using (StreamWriter writer = new StreamWriter(mydocpath, true))
+            using (StreamWriter writer = new StreamWriter(logFilePath, true))
             {
                 writer.WriteLine(@"=====================================================");
                 writer.WriteLine("Error in Active Status Service");
@@ -367,7 +367,7 @@ namespace MachineService
     /// </summary>
     class LogService
     {
-        string mydocpath = System.Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
+        string programFilePath = System.Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
         /// <summary>
         /// Returns the zip path, or null when zipping fails.
         /// </summary>
@@ -375,14 +375,14 @@ namespace MachineService
         {
             try
             {
-                string zipPath = System.IO.Path.Combine(mydocpath, @"Brimetec\Windows Agent Discovery\Log\LastLogs.zip");
+                string zipPath = System.IO.Path.Combine(programFilePath, @"Brimetec\Windows Agent Discovery\Log\LastLogs.zip");
                 // ZipArchiveMode.Create fails if the file exists, so any old archive is deleted
                 // first.
                 removeFileIfExist(zipPath);
 
                 // The file list is taken before the zip is created, so the new archive is not
                 // added to itself.
-                string[] filenames = Directory.GetFiles(System.IO.Path.Combine(mydocpath, @"Brimetec\Windows Agent Discovery\Log"));
+                string[] filenames = Directory.GetFiles(System.IO.Path.Combine(programFilePath, @"Brimetec\Windows Agent Discovery\Log"));
                 using (var ur = System.IO.Compression.ZipFile.Open(zipPath, System.IO.Compression.ZipArchiveMode.Create))
                 {
                     foreach (var eachFile in filenames)
@@ -394,7 +394,7 @@ namespace MachineService
             }
             catch (Exception ex)
             {
-                using (StreamWriter writer = new StreamWriter(System.IO.Path.Combine(mydocpath, @"Brimetec\Windows Agent Discovery\Log\BrimetecAgentLogs.txt"), true))
+                using (StreamWriter writer = new StreamWriter(System.IO.Path.Combine(programFilePath, @"Brimetec\Windows Agent Discovery\Log\BrimetecAgentLogs.txt"), true))
                 {
                     writer.WriteLine("Exception occured in make log zip file: " + ex.Message + " at: " + DateTime.Now);
                 }
@@ -406,7 +406,7 @@ namespace MachineService
         /// </summary>
         public void removeAllLogFiles()
         {
-            string[] logFiles = Directory.GetFiles(System.IO.Path.Combine(mydocpath, @"Brimetec\Windows Agent Discovery\Log"));
+            string[] logFiles = Directory.GetFiles(System.IO.Path.Combine(programFilePath, @"Brimetec\Windows Agent Discovery\Log"));
             foreach (var eachFile in logFiles)
             {
                 removeFileIfExist(eachFile);

@@ -11,7 +11,7 @@ namespace MachineService {
     public class VersionHandler {
 
         ReaderWriterLock locker = new ReaderWriterLock();
-        private string mydocpath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
+        private string programFilePath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
 
         //this method call to server for check update is available or not
         public Dictionary<string, object> is_update_available () {
@@ -113,22 +113,22 @@ namespace MachineService {
 
                     using (var request = new HttpRequestMessage(HttpMethod.Get, app_url))
                     using (Stream contentStream = await (await client.SendAsync(request)).EnsureSuccessStatusCode().Content.ReadAsStreamAsync(),
-                        fileStream = new FileStream(Path.Combine(mydocpath , "Brimetec\\Windows Agent Discovery\\WindowsAgent.Setup.msi"), FileMode.Create, FileAccess.Write, FileShare.None))
+                        fileStream = new FileStream(Path.Combine(programFilePath , "Brimetec\\Windows Agent Discovery\\WindowsAgent.Setup.msi"), FileMode.Create, FileAccess.Write, FileShare.None))
 
                         await contentStream.CopyToAsync(fileStream);
 
                     if (from_bg) {
                         //start setup .msi
-                        Process.Start(Path.Combine(mydocpath, "Brimetec\\Windows Agent Discovery\\WindowsAgent.Setup.msi"));
+                        Process.Start(Path.Combine(programFilePath, "Brimetec\\Windows Agent Discovery\\WindowsAgent.Setup.msi"));
                         add_log($"App is Updated Successfully");
                     }
                     else {
                         //start setup .msi in passive mode and wait for it
-                        var process = Process.Start(Path.Combine(mydocpath, "Brimetec\\Windows Agent Discovery\\WindowsAgent.Setup.msi"), "/passive");
+                        var process = Process.Start(Path.Combine(programFilePath, "Brimetec\\Windows Agent Discovery\\WindowsAgent.Setup.msi"), "/passive");
                         process.WaitForExit();
                         add_log($"App is Updated Successfully by UI");
                         //open agent app and after close service
-                        Process.Start(Path.Combine(mydocpath, "Brimetec\\Windows Agent Discovery\\WindowsAgent.exe"));
+                        Process.Start(Path.Combine(programFilePath, "Brimetec\\Windows Agent Discovery\\WindowsAgent.exe"));
                         Environment.Exit(0);
                     }
                 }
@@ -144,7 +144,7 @@ namespace MachineService {
         void add_log(string value) {
             try {
                 locker.AcquireWriterLock(int.MaxValue);
-                using (var sw = new StreamWriter(Path.Combine(mydocpath, "Brimetec\\Windows Agent Discovery\\Log\\ServiceLogs.txt"),true)) {
+                using (var sw = new StreamWriter(Path.Combine(programFilePath, "Brimetec\\Windows Agent Discovery\\Log\\ServiceLogs.txt"),true)) {
                     sw.WriteLine(value);
                 }
             }

@@ -13,7 +13,7 @@ namespace WindowsService
     {
         private System.Timers.Timer timer;
         private System.ComponentModel.IContainer components;
-        string mydocpath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
+        string programFilePath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
         ReaderWriterLock locker = new ReaderWriterLock();
         public AssetUpdateSchedulerService()
         {
@@ -78,7 +78,7 @@ namespace WindowsService
                 // Runs from the timer and from the first update can overlap, so appends to the
                 // shared file go through one writer at a time.
                 locker.AcquireWriterLock(Int32.MaxValue);
-                using (StreamWriter w = new StreamWriter(Path.Combine(mydocpath, "Brimetec\\Windows Agent Discovery\\Log\\ServiceLogs.txt"), true))
+                using (StreamWriter w = new StreamWriter(Path.Combine(programFilePath, "Brimetec\\Windows Agent Discovery\\Log\\ServiceLogs.txt"), true))
                 {
                     w.WriteLine(value);
                 }
@@ -91,7 +91,7 @@ namespace WindowsService
 
         private void find_or_create_log_dir()
         {
-            string logpath = Path.Combine(mydocpath, "Brimetec\\Windows Agent Discovery\\Log");
+            string logpath = Path.Combine(programFilePath, "Brimetec\\Windows Agent Discovery\\Log");
             if (!Directory.Exists(logpath))
             {
                 Directory.CreateDirectory(logpath);
