@@ -28,12 +28,12 @@ namespace MachineService
             // The read uses the 32-bit registry view, and the write below uses
             // Registry.LocalMachine. Both must resolve to the same key, or a stored id will not be
             // read back.
-            RegistryKey AFP = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey("SOFTWARE\\BrimetecAgent");
+            RegistryKey agentKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey("SOFTWARE\\BrimetecAgent");
             var result = String.Empty;
-            if (AFP != null)
+            if (agentKey != null)
             {
-                result = AFP.GetValue("AppId").ToString();
-                AFP.Close();
+                result = agentKey.GetValue("AppId").ToString();
+                agentKey.Close();
             }
             return result;
         }
@@ -103,7 +103,7 @@ namespace MachineService
             }
             catch (System.Exception ex)
             {
-               HelperManager.add_logs(ex.Message.ToString());
+               HelperManager.add_logs(ex.Message);
             }
         }
         /// <summary>
@@ -112,8 +112,8 @@ namespace MachineService
         /// </summary>
         public static string ExtractApplicationId(string JsonResponse)
         {
-            JavaScriptSerializer Response = new JavaScriptSerializer();
-            var JsonResult = Response.Deserialize<Dictionary<string, string>>(JsonResponse);
+            JavaScriptSerializer serializer = new JavaScriptSerializer();
+            var JsonResult = serializer.Deserialize<Dictionary<string, string>>(JsonResponse);
             if (JsonResult == null)
                 return "";
 
