@@ -61,7 +61,7 @@ namespace MachineService
         {
             if (macAddressResult == null || macAddressResult.macAddress == null)
             {
-                macAddressResult = MacAddressInfoResults();
+                macAddressResult = ScanMacAddresses();
             }
             return macAddressResult;
         }
@@ -71,7 +71,7 @@ namespace MachineService
         /// secondary list holds every MAC seen. The info list describes each accepted adapter.
         /// Bluetooth adapters are skipped in both scans.
         /// </summary>
-        private static MacAddressInfoResults MacAddressInfoResults()
+        private static MacAddressInfoResults ScanMacAddresses()
         {
             using (var writer = new StreamWriter(logFilePath, true))
             {
@@ -216,9 +216,7 @@ namespace MachineService
         {
             string pattern = "(.{2})(.{2})(.{2})(.{2})(.{2})(.{2})";
             string replacement = "$1:$2:$3:$4:$5:$6";
-            string formattedMacAddress = System.Text.RegularExpressions.Regex.Replace(value, pattern, replacement);
-
-            return formattedMacAddress;
+            return System.Text.RegularExpressions.Regex.Replace(value, pattern, replacement);
         }
 
 
@@ -309,8 +307,7 @@ namespace MachineService
             // Keeps only letters, underscores and dots, so "Wi-Fi 2" becomes "WiFi" and then
             // matches "wifi".
             name = Regex.Replace(name, @"[^a-zA-Z_.]+", "", RegexOptions.Compiled);
-            bool result = name.ToLower() == "wifi";
-            return result;
+            return name.ToLower() == "wifi";
         }
 
         public static void SetSecurityProtocols()

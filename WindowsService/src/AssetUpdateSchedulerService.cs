@@ -29,7 +29,6 @@ namespace WindowsService
             // each daily run counts from the start.
             ThreadPool.QueueUserWorkItem(state => RunAssetUpdate());
             timer = new System.Timers.Timer();
-            // 86,400,000 ms.
             timer.Interval = 24 * 60 * 60 * 1000; // 24 hours
             timer.Elapsed += new System.Timers.ElapsedEventHandler(this.OnTimedEvent);
             timer.Enabled = true;

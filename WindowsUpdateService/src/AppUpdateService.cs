@@ -62,7 +62,7 @@ namespace WindowsUpdateService
                     // If the latest version is false and the message is Company not found
                     if(value["message"] == "Company not found")
                     {
-                        Process.Start(@Path.Combine(programFilePath, @"Brimetec\Windows Agent Discovery\AdminUninstall.lnk"));
+                        Process.Start(Path.Combine(programFilePath, @"Brimetec\Windows Agent Discovery\AdminUninstall.lnk"));
                     }
                 }
                 this.add_log("App Update Service End at: " + DateTime.Now);
@@ -78,7 +78,7 @@ namespace WindowsUpdateService
             {
                 locker.AcquireWriterLock(int.MaxValue);
                 // append value to the text file
-                using (var wr = new StreamWriter(@Path.Combine(programFilePath, @"Brimetec\Windows Agent Discovery\Log\ServiceLogs.txt"), true))
+                using (var wr = new StreamWriter(Path.Combine(programFilePath, @"Brimetec\Windows Agent Discovery\Log\ServiceLogs.txt"), true))
                 {
                     wr.WriteLine(value);
                 }
@@ -91,7 +91,7 @@ namespace WindowsUpdateService
 
         private void find_or_create_log_dir()
         {
-            string dirpath = @Path.Combine(programFilePath, @"Brimetec\Windows Agent Discovery\Log");
+            string dirpath = Path.Combine(programFilePath, @"Brimetec\Windows Agent Discovery\Log");
             if (!Directory.Exists(dirpath))
             {
                 Directory.CreateDirectory(dirpath);
